@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using DALLEVO.PcPos.BaseClasses;
 using DALLEVO.PcPos.Infrastructure;
+using MessageEngine;
 using Sep.Logger;
 
 namespace DALLEVO.PcPos
@@ -16,7 +17,7 @@ namespace DALLEVO.PcPos
     [Guid("E34FF72F-040D-4EB7-BC9E-DE28ACF72EE8")]
     [ComSourceInterfaces(typeof(IPcPosFactoryEventBase), typeof(IPcPosFactory))]
     [ClassInterface(ClassInterfaceType.None)]
-    public class PcPosFactory : IDisposable
+    public class PcPosFactory : IPcPosFactory, IDisposable
     {
         
         /// <summary>
@@ -162,7 +163,7 @@ namespace DALLEVO.PcPos
         /// The operations below forward to the transport picked by _mediaType and return null when
         /// neither is selected.
         /// </summary>
-        public PosResult PaymentServiceRequest()
+        public IPosResult PaymentServiceRequest()
         {
             if (_mediaType == MediaType.Com)
                 return _com.PaymentServiceRequest();
@@ -171,7 +172,7 @@ namespace DALLEVO.PcPos
             return null;
         }
 
-        public PosResult PaymentServiceSendAmount(string mainAmount, string amounts, string additionalData, string referenceData)
+        public IPosResult PaymentServiceSendAmount(string mainAmount, string amounts, string additionalData, string referenceData)
         {
             if (_mediaType == MediaType.Com)
                 return _com.PaymentServiceSendAmount(mainAmount, amounts, additionalData, referenceData);
@@ -184,7 +185,7 @@ namespace DALLEVO.PcPos
         /// The result is logged only when it carries a terminal id. Results without one are
         /// returned unlogged.
         /// </summary>
-        public PosResult PaymentServiceSendData(string InputData, string additionalData, string referenceData, string ReservedData)
+        public IPosResult PaymentServiceSendData(string InputData, string additionalData, string referenceData, string ReservedData)
         {
             var _result = new PosResult();
             if (_mediaType == MediaType.Com)
@@ -211,7 +212,7 @@ namespace DALLEVO.PcPos
         }
 
 
-        public PosResult Balance()
+        public IPosResult Balance()
         {
             if (_mediaType == MediaType.Com)
                 return _com.Balance();
@@ -219,7 +220,7 @@ namespace DALLEVO.PcPos
                 return _network.Balance();
             return null;
         }
-        public PosResult Inquiry(string rrnBuff)
+        public IPosResult Inquiry(string rrnBuff)
         {
             if (_mediaType == MediaType.Com)
                 return _com.Inquiry(rrnBuff);
@@ -228,7 +229,7 @@ namespace DALLEVO.PcPos
             return null;
         }
 
-        public PosResult PrintLastReciept()
+        public IPosResult PrintLastReciept()
         {
             if (_mediaType == MediaType.Com)
                 return _com.printLastReciept();
@@ -237,7 +238,7 @@ namespace DALLEVO.PcPos
             return null;
         }
 
-        public PosResult PosStarterPurchaseInit()
+        public IPosResult PosStarterPurchaseInit()
         {
             if (_mediaType == MediaType.Com)
                 return _com.PosStarterPurchaseInit();
@@ -245,7 +246,7 @@ namespace DALLEVO.PcPos
                 return _network.PosStarterPurchaseInit();
             return null;
         }
-        public PosResult PosStarterPurchaseInitFara()
+        public IPosResult PosStarterPurchaseInitFara()
         {
             if (_mediaType == MediaType.Com)
                 return _com.PosStarterPurchaseInitFara();
@@ -253,7 +254,7 @@ namespace DALLEVO.PcPos
                 return _network.PosStarterPurchaseInitFara();
             return null;
         }
-        public PosResult PosStarterQRPurchaseInit(string QRAmount)
+        public IPosResult PosStarterQRPurchaseInit(string QRAmount)
         {
             if (_mediaType == MediaType.Com)
                 return _com.PosStarterQRPurchaseInit(QRAmount);
@@ -261,7 +262,7 @@ namespace DALLEVO.PcPos
                 return _network.PosStarterQRPurchaseInit(QRAmount);
             return null;
         }
-        public PosResult PosStarterQRInqueryInit(string QRID)
+        public IPosResult PosStarterQRInqueryInit(string QRID)
         {
             if (_mediaType == MediaType.Com)
                 return _com.PosStarterQRInqueyInit(QRID);
@@ -271,7 +272,28 @@ namespace DALLEVO.PcPos
         }
 
 
-        public PosResult PosWaitForResult()
+        /// <summary>
+        /// For hosts that poll in Async mode instead of taking the events.
+        /// </summary>
+        public IPosResult getResult()
+        {
+            if (_mediaType == MediaType.Com)
+                return _com.getResult();
+            if (_mediaType == MediaType.Network)
+                return _network.getResult();
+            return null;
+        }
+
+        public int IsDataRecieved()
+        {
+            if (_mediaType == MediaType.Com)
+                return _com.IsDataRecieved();
+            if (_mediaType == MediaType.Network)
+                return _network.IsDataRecieved();
+            return 0;
+        }
+
+        public IPosResult PosWaitForResult()
         {
             if (_mediaType == MediaType.Com)
                 return _com.WaitForResult();
@@ -284,7 +306,7 @@ namespace DALLEVO.PcPos
         /// The optional arguments and their -1 or null defaults are passed on unchanged; the
         /// transport decides what they mean. Logging follows the terminal-id rule.
         /// </summary>
-        public PosResult PosStarterPurchase(string mainAmount, string amounts, string additionalData, string referenceData, int purchaseType, string ValidTerminalID = null, string PurchaseID = null, string ReserveData = null, int ReserveFlag = -1, string Amount_Iban = null, long totalAmount = -1)
+        public IPosResult PosStarterPurchase(string mainAmount, string amounts, string additionalData, string referenceData, int purchaseType, string ValidTerminalID = null, string PurchaseID = null, string ReserveData = null, int ReserveFlag = -1, string Amount_Iban = null, long totalAmount = -1)
         {
             var _result = new PosResult();
             if (_mediaType == MediaType.Com)
@@ -313,7 +335,7 @@ namespace DALLEVO.PcPos
         /// <summary>
         /// The result is logged only when it carries a terminal id.
         /// </summary>
-        public PosResult PosStarterQR724Purchase(string QRID)
+        public IPosResult PosStarterQR724Purchase(string QRID)
         {
             var _result = new PosResult();
             if (_mediaType == MediaType.Com)
@@ -339,7 +361,7 @@ namespace DALLEVO.PcPos
             return null;
         }
 
-        public PosResult PosStarterPurchase_QR(string mainAmount, string amounts, string additionalData, string referenceData, int purchaseType, string QRCode, string ValidTerminalID = null, string PurchaseID = null)
+        public IPosResult PosStarterPurchase_QR(string mainAmount, string amounts, string additionalData, string referenceData, int purchaseType, string QRCode, string ValidTerminalID = null, string PurchaseID = null)
         {
             if (_mediaType == MediaType.Com)
                 return _com.PosStarterPurchase_QR(mainAmount, amounts, additionalData, referenceData, purchaseType, QRCode, ValidTerminalID, PurchaseID);
@@ -351,7 +373,7 @@ namespace DALLEVO.PcPos
         /// The optional arguments and their defaults are passed on unchanged. The result is logged
         /// only when it carries a terminal id.
         /// </summary>
-        public PosResult PcStarterPurchase(string mainAmount, string amounts, string additionalData, string referenceData, string ValidTerminalID = null, string PurchaseID = null, string ReserveData = null, int ReserveFlag = -1, string Amount_Iban = null, long totalAmount = -1)
+        public IPosResult PcStarterPurchase(string mainAmount, string amounts, string additionalData, string referenceData, string ValidTerminalID = null, string PurchaseID = null, string ReserveData = null, int ReserveFlag = -1, string Amount_Iban = null, long totalAmount = -1)
         {
             var _result = new PosResult();
             if (_mediaType == MediaType.Com)
@@ -377,7 +399,7 @@ namespace DALLEVO.PcPos
             return null;
         }
 
-        public PosResult PcStarterPurchase_QR(string mainAmount, string amounts, string additionalData, string referenceData, string QRCode, string ValidTerminalID = null, string PurchaseID = null)
+        public IPosResult PcStarterPurchase_QR(string mainAmount, string amounts, string additionalData, string referenceData, string QRCode, string ValidTerminalID = null, string PurchaseID = null)
         {
             if (_mediaType == MediaType.Com)
                 return _com.PcStarterPurchase_QR(mainAmount, amounts, additionalData, referenceData, QRCode, ValidTerminalID, PurchaseID);
@@ -386,7 +408,7 @@ namespace DALLEVO.PcPos
             return null;
         }
 
-        public PosResult PcStarterInquery_QR(string QRCode)
+        public IPosResult PcStarterInquery_QR(string QRCode)
         {
             if (_mediaType == MediaType.Com)
                 return _com.PcStarterinquery_QR(QRCode);
@@ -394,7 +416,7 @@ namespace DALLEVO.PcPos
                 return _network.PcStarterinquery_QR(QRCode);
             return null;
         }
-        public PosResult GetBillProperties(string billIds, string paymentIds)
+        public IPosResult GetBillProperties(string billIds, string paymentIds)
         {
             if (_mediaType == MediaType.Com)
                 return _com.GetBillProperties(billIds, paymentIds);
@@ -402,7 +424,7 @@ namespace DALLEVO.PcPos
                 return _network.GetBillProperties(billIds, paymentIds);
             return null;
         }
-        public PosResult GetGenerateBill()
+        public IPosResult GetGenerateBill()
         {
             if (_mediaType == MediaType.Com)
                 return _com.GetGenerateBill();
@@ -410,7 +432,7 @@ namespace DALLEVO.PcPos
                 return _network.GetGenerateBill();
             return null;
         }
-        public PosResult BillPayment(string billId, string paymentId, string additionalData, string referenceData)
+        public IPosResult BillPayment(string billId, string paymentId, string additionalData, string referenceData)
         {
             if (_mediaType == MediaType.Com)
                 return _com.BillPayment(billId, paymentId, additionalData, referenceData);
@@ -418,7 +440,7 @@ namespace DALLEVO.PcPos
                 return _network.BillPayment(billId, paymentId, additionalData, referenceData);
             return null;
         }
-        public PosResult BillRequest()
+        public IPosResult BillRequest()
         {
             if (_mediaType == MediaType.Com)
                 return _com.BillRequest();
@@ -427,7 +449,7 @@ namespace DALLEVO.PcPos
                 return _network.BillRequest();
             return null;
         }
-        public PosResult MCIBillInquery(string mciNumber, PhoneBillType mciBillType)
+        public IPosResult MCIBillInquery(string mciNumber, PhoneBillType mciBillType)
         {
             if (_mediaType == MediaType.Com)
                 return _com.MCIBillInquery(mciNumber, mciBillType);
@@ -435,7 +457,7 @@ namespace DALLEVO.PcPos
                 return _network.MCIBillInquery(mciNumber, mciBillType);
             return null;
         }
-        public PosResult MCIBillPayment(string mciNumber, PhoneBillType mciBillType, string additionalData, string referenceData)
+        public IPosResult MCIBillPayment(string mciNumber, PhoneBillType mciBillType, string additionalData, string referenceData)
         {
             if (_mediaType == MediaType.Com)
                 return _com.MCIBillPayment(mciNumber, mciBillType, additionalData, referenceData);
@@ -443,7 +465,7 @@ namespace DALLEVO.PcPos
                 return _network.MCIBillPayment(mciNumber, mciBillType, additionalData, referenceData);
             return null;
         }
-        public PosResult MCIBillRequest()
+        public IPosResult MCIBillRequest()
         {
             if (_mediaType == MediaType.Com)
                 return _com.MCIBillRequest();
@@ -451,7 +473,7 @@ namespace DALLEVO.PcPos
                 return _network.MCIBillRequest();
             return null;
         }
-        public PosResult PinCharge(string additionalData, string referenceData)
+        public IPosResult PinCharge(string additionalData, string referenceData)
         {
             if (_mediaType == MediaType.Com)
                 return _com.PinCharge(additionalData, referenceData);
@@ -459,7 +481,7 @@ namespace DALLEVO.PcPos
                 return _network.PinCharge(additionalData, referenceData);
             return null;
         }
-        public PosResult TopupCharge(string mobileNumber, string additionalData, string referenceData)
+        public IPosResult TopupCharge(string mobileNumber, string additionalData, string referenceData)
         {
             if (_mediaType == MediaType.Com)
                 return _com.TopupCharge(mobileNumber, additionalData, referenceData);
@@ -467,7 +489,7 @@ namespace DALLEVO.PcPos
                 return _network.TopupCharge(mobileNumber, additionalData, referenceData);
             return null;
         }
-        public PosResult GetReport(ReportAction reportAction, ReportFilterType reportFilterType, string reportFromDate, string reportToDate, string serialId, string terminalPin, string fromTime, string toTime)
+        public IPosResult GetReport(ReportAction reportAction, ReportFilterType reportFilterType, string reportFromDate, string reportToDate, string serialId, string terminalPin, string fromTime, string toTime)
         {
             if (_mediaType == MediaType.Com)
                 return _com.GetReport(reportAction, reportFilterType, reportFromDate, reportToDate, serialId, terminalPin, fromTime, toTime);
@@ -475,7 +497,7 @@ namespace DALLEVO.PcPos
                 return _network.GetReport(reportAction, reportFilterType, reportFromDate, reportToDate, serialId, terminalPin, fromTime, toTime);
             return null;
         }
-        public PosResult GetAuthorizedOperations()
+        public IPosResult GetAuthorizedOperations()
         {
             if (_mediaType == MediaType.Com)
                 return _com.GetAuthorizedOperations();
@@ -483,7 +505,7 @@ namespace DALLEVO.PcPos
                 return _network.GetAuthorizedOperations();
             return null;
         }
-        public PosResult ConnectionTest()
+        public IPosResult ConnectionTest()
         {
             if (_mediaType == MediaType.Com)
                 return _com.ConnectionTest();
@@ -491,7 +513,7 @@ namespace DALLEVO.PcPos
                 return _network.ConnectionTest();
             return null;
         }
-        public PosResult TerminalID()
+        public IPosResult TerminalID()
         {
             if (_mediaType == MediaType.Com)
                 return _com.GetTerminalNumber();
@@ -500,7 +522,7 @@ namespace DALLEVO.PcPos
             return null;
         }
 
-        public PosResult TCIBillInquery(string phoneNumber, PhoneBillType phoneBillType)
+        public IPosResult TCIBillInquery(string phoneNumber, PhoneBillType phoneBillType)
         {
             if (_mediaType == MediaType.Com)
                 return _com.TCIBillInquery(phoneNumber, phoneBillType);
@@ -508,7 +530,7 @@ namespace DALLEVO.PcPos
                 return _network.TCIBillInquery(phoneNumber, phoneBillType);
             return null;
         }
-        public PosResult TCIBillPayment(string phoneNumber, PhoneBillType phoneBillType, string additionalData, string referenceData)
+        public IPosResult TCIBillPayment(string phoneNumber, PhoneBillType phoneBillType, string additionalData, string referenceData)
         {
             if (_mediaType == MediaType.Com)
                 return _com.TCIBillPayment(phoneNumber, phoneBillType, additionalData, referenceData);
@@ -517,7 +539,7 @@ namespace DALLEVO.PcPos
             return null;
         }
 
-        public PosResult TCIBillRequest()
+        public IPosResult TCIBillRequest()
         {
             if (_mediaType == MediaType.Com)
                 return _com.TCIBillRequest();

@@ -14,7 +14,7 @@ namespace DALLEVO.PcPos.BaseClasses
     using System.Xml;
     using Sep.Logger;
 
-    internal abstract class PcPos
+    internal abstract class PcPos : IPcPos
     {
         internal bool ReInitialization;
         internal bool WaitForAckNak;
@@ -70,6 +70,19 @@ namespace DALLEVO.PcPos.BaseClasses
 
         internal event DALLEVO.PcPos.Infrastructure.ALDEFENCardSwipedDelegate ALDEFENCardSwiped;
         internal event DALLEVO.PcPos.Infrastructure.ALDEFENPosResultReceivedDelegate ALDEFENPosResultReceived;
+
+        public PosResult getResult()
+        {
+            return ALDEFENPosResult;
+        }
+
+        /// <summary>
+        /// 100 once the terminal's answer is in, else 0.
+        /// </summary>
+        public int IsDataRecieved()
+        {
+            return DataReceived ? 100 : 0;
+        }
 
         protected void Creation()
         {

@@ -7,7 +7,7 @@ namespace DALLEVO.PcPos.Infrastructure
     /// One result type serves every terminal operation; the Is flags mark the kind and are all
     /// false until set.
     /// </summary>
-    public class PosResult
+    public class PosResult : IPosResult
     {
         public bool IsPurchaseValidOperation { get; set; }
         public bool IsBillValidOperation { get; set; }
@@ -58,6 +58,19 @@ namespace DALLEVO.PcPos.Infrastructure
         public Dictionary<string, string> PurchaseTypesDictionary { get; set; }
         public string PurchaseTypes { get; set; }
         public string QRIDText { get; set; }
+        public string ResponseDescriptionFromPos { get; set; }
+        public string ENC_NationalCode { get; set; }
+        public string ShowListFromPos { get; set; }
+        public string OrginalAmount { get; set; }
+        public string SubsidiseAmount { get; set; }
+        public string ReservedAmount1 { get; set; }
+        public string ReservedAmount2 { get; set; }
+        public string ReservedAmount3 { get; set; }
+        public string ReservedAmount4 { get; set; }
+        public string ReservedAmount5 { get; set; }
+        public string ReservedAmount6 { get; set; }
+        public string ReservedAmount7 { get; set; }
+        public string ReservedAmount8 { get; set; }
 
         public PosResult()
         {

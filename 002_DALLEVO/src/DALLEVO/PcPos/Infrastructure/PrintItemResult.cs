@@ -6,7 +6,7 @@ namespace DALLEVO.PcPos.Infrastructure
     /// One receipt print line: a label, its value, how it is aligned and which receipt type it goes
     /// to.
     /// </summary>
-    public class PrintItemResult
+    public class PrintItemResult : IPrintItemResult
     {
         public string Item { get; set; }
         public string Value { get; set; }

@@ -8,7 +8,7 @@ namespace DALLEVO.PcPos.BaseClasses
     /// </summary>
     [System.Runtime.InteropServices.Guid("A17EF783-06CC-44CD-A41B-9634482F5D37")]
     [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
-    public interface IPcPosFactory1
+    public interface IPcPosFactory
     {
         /// <summary>
         /// سازماندهی IP و پورت اینترنتی دزگاه پول الکترونیک و تهیه نقشه ارتباط

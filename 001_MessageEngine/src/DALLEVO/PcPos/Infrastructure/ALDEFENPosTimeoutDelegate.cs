@@ -1,0 +1,4 @@
+namespace DALLEVO.PcPos.Infrastructure
+{
+    public delegate void ALDEFENPosTimeoutDelegate();
+}

@@ -1,0 +1,10 @@
+namespace DALLEVO.PcPos.Infrastructure
+{
+    public enum MsgState
+    {
+        Start,
+        CardSwiped,
+        ResultReceived,
+        End
+    }
+}

@@ -1,0 +1,8 @@
+namespace DALLEVO.PcPos.Infrastructure
+{
+    public enum MultiPurchaseID
+    {
+        PurchaseMD,
+        MultiPurchadeMID
+    }
+}

@@ -1,0 +1,9 @@
+namespace DALLEVO.PcPos.Infrastructure
+{
+    public enum ReportFilterType
+    {
+        ByDate,
+        BySerial,
+        ByTime
+    }
+}

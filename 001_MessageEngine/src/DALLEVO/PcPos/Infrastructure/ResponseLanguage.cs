@@ -1,0 +1,8 @@
+namespace DALLEVO.PcPos.Infrastructure
+{
+    public enum ResponseLanguage
+    {
+        Farsi,
+        English
+    }
+}

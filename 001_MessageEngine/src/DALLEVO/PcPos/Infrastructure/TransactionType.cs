@@ -1,0 +1,31 @@
+namespace DALLEVO.PcPos.Infrastructure
+{
+    public enum TransactionType
+    {
+        None,
+        Purchase,
+        QRTransaction,
+        QRInqueryTransaction,
+        QR724Transaction,
+        QR724StartPayment,
+        QR724Inquery,
+        Inquiry,
+        Balance,
+        printLastReciept,
+        BillRequest,
+        BillPay,
+        PaymentService,
+        MCIBillRequest,
+        MCIBillInquery,
+        MCIBillPay,
+        TCIBillRequest,
+        TCIBillInquery,
+        TCIBillPay,
+        TopupCarge,
+        PinCharge,
+        GetReport,
+        GetAuthorizedOperations,
+        EchoTest,
+        getTerminalID
+    }
+}
