@@ -177,7 +177,7 @@ namespace PosTerminal
                         found.set(new ISOField(38, txn[3]));
                         found.set(new ISOField(41, txn[9]));
                         found.set(new ISOField(54, txn[4]));
-                        found.set(new ISOField(62, txn[7]));
+                        found.set(new ISOField(62, Utility.GetMasked(Pan)));
                         answers.Add(found);
                         break;
                     case "700000":
@@ -294,7 +294,8 @@ namespace PosTerminal
             m.set(new ISOField(63, hash));
             if (reportType != null)
             {
-                journal.Add(new[] { reportType, date, "1", serial, amount ?? "0", rrn, "Bank", Utility.GetMasked(Pan), hash + hashSuffix, TerminalId });
+                // '*' separates the items of a report line: the masked card shows '#' there.
+                journal.Add(new[] { reportType, date, "1", serial, amount ?? "0", rrn, "Bank", Utility.GetMasked(Pan).Replace('*', '#'), hash + hashSuffix, TerminalId });
             }
             return m;
         }

@@ -4425,7 +4425,7 @@ namespace DALLEVO.PcPos.BaseClasses
                         else
                         {
                             DataReceived = true;
-                            ALDEFENMsgState = DALLEVO.PcPos.Infrastructure.MsgState.Start;
+                            ALDEFENMsgState = DALLEVO.PcPos.Infrastructure.MsgState.End;
                             if (AsyncType == DALLEVO.PcPos.Infrastructure.AsyncType.Async)
                             {
                                 PosResultReceived(posMsg, true);
