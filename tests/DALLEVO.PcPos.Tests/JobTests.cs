@@ -195,7 +195,7 @@ namespace DALLEVO.PcPos.Tests
         public void GetAuthorizedOperations()
         {
             IPosResult result = StandIn.Lan().GetAuthorizedOperations();
-            Assert.True(result.IsPurchaseValidOperation && result.IsBillValidOperation && result.IsPaymentServiceOperation);
+            Assert.Equal("00 True True True", result.ResponseCode + " " + result.IsPurchaseValidOperation + " " + result.IsBillValidOperation + " " + result.IsPaymentServiceOperation);
             Assert.Equal("1.0.0", result.POS_Version);
         }
 
