@@ -4225,7 +4225,6 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     if (posMsg.hasField(60) && posMsg.getString(60) == "100")
                     {
-                        DataReceived = true;
                         ALDEFENPosResult.ResponseCode = "00";
                         
                         ALDEFENPosResult.ResponseDescription = Common.GetResponseMessage(_language, ALDEFENPosResult.ResponseCode);
@@ -4238,6 +4237,7 @@ namespace DALLEVO.PcPos.BaseClasses
                             ALDEFENPosResult.ReportList.Add(posMsg.getString(48));
                         }
                         ConvertReportStringToXml();
+                        DataReceived = true;
                         if (AsyncType == DALLEVO.PcPos.Infrastructure.AsyncType.Async)
                         {
                             PosResultReceived(PcPosMsgResult, false);
@@ -4270,7 +4270,6 @@ namespace DALLEVO.PcPos.BaseClasses
                 }
                 else if (posMsg.hasField(3) && posMsg.getString(3) == Common.ALDEFENAuthOpResult)
                 {
-                    DataReceived = true;
                     ALDEFENPosResult.ResponseCode = "00";
                     ALDEFENPosResult.ResponseDescription = Common.GetResponseMessage(_language, ALDEFENPosResult.ResponseCode);
                     if (posMsg.hasField(48))
@@ -4281,6 +4280,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     {
                         ALDEFENPosResult.POS_Version = posMsg.getString(57);
                     }
+                    DataReceived = true;
                     if (AsyncType == DALLEVO.PcPos.Infrastructure.AsyncType.Async)
                     {
                         PosResultReceived(PcPosMsgResult, false);
