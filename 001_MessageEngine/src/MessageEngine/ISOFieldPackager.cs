@@ -16,11 +16,6 @@ namespace MessageEngine
             this.pad = pad;
         }
 
-        public int getLength()
-        {
-            return length;
-        }
-
         public string getDescription()
         {
             return description;

@@ -78,20 +78,12 @@ namespace MessageEngine
             header = b;
         }
 
-        public byte[] getHeader()
-        {
-            return header;
-        }
 
         public void setPackager(ISOPackager p)
         {
             packager = p;
         }
 
-        public ISOPackager getPackager()
-        {
-            return packager;
-        }
 
         public byte[] pack()
         {
