@@ -32,6 +32,8 @@ namespace DALLEVO.PcPos.Tests
             PcPosFactory factory = StandIn.Lan();
             Assert.Null(factory.PcStarterPurchase("12000", null, null, null, Amount_Iban: amountIban, totalAmount: total));
             Assert.Equal(code, factory.getResult().ResponseCode);
+            Assert.Null(StandIn.Lan(factory: factory).PosStarterPurchase("12000", null, null, null, 1, Amount_Iban: amountIban, totalAmount: total));
+            Assert.Equal(code, factory.getResult().ResponseCode);
         }
 
         [Fact]

@@ -322,7 +322,7 @@ namespace DALLEVO.PcPos
             if (_mediaType == MediaType.Network)
             {
                 _result = _network.PosStarterPurchase(mainAmount, amounts, additionalData, referenceData, purchaseType, ValidTerminalID, PurchaseID, ReserveData, ReserveFlag, Amount_Iban, totalAmount);
-                if (!string.IsNullOrEmpty(_result.TerminalId))
+                if (_result != null && !string.IsNullOrEmpty(_result.TerminalId))
                 {
                     ev.addMessage("Method : PosStarterPurchase Called and result = " + _result);
                     logListener.log(ev, "10000");
@@ -341,7 +341,7 @@ namespace DALLEVO.PcPos
             if (_mediaType == MediaType.Com)
             {
                 _result = _com.PosStarterQR724Purchase(QRID);
-                if (!string.IsNullOrEmpty(_result.TerminalId))
+                if (_result != null && !string.IsNullOrEmpty(_result.TerminalId))
                 {
                     ev.addMessage("Method : PosStarterQR724Purchase Called and result = " + _result);
                     logListener.log(ev, "10000");
@@ -351,7 +351,7 @@ namespace DALLEVO.PcPos
             if (_mediaType == MediaType.Network)
             {
                 _result = _network.PosStarterQR724Purchase(QRID);
-                if (!string.IsNullOrEmpty(_result.TerminalId))
+                if (_result != null && !string.IsNullOrEmpty(_result.TerminalId))
                 {
                     ev.addMessage("Method : PosStarterQR724Purchase Called and result = " + _result);
                     logListener.log(ev, "10000");
@@ -379,7 +379,7 @@ namespace DALLEVO.PcPos
             if (_mediaType == MediaType.Com)
             {
                 _result = _com.PcStarterPurchase(mainAmount, amounts, additionalData, referenceData, ValidTerminalID, PurchaseID, ReserveData, ReserveFlag, Amount_Iban, totalAmount);
-                if (!string.IsNullOrEmpty(_result.TerminalId))
+                if (_result != null && !string.IsNullOrEmpty(_result.TerminalId))
                 {
                     ev.addMessage("Method : PcStarterPurchase Called and result = " + _result);
                     logListener.log(ev, "10000");
