@@ -301,7 +301,7 @@ namespace PosTerminal
         }
 
         /// <summary>
-        /// The sum line, or one line a transaction of the journal; the last with 60 = 100.
+        /// The sum line, or the journal's transactions, up to three a line; the last with 60 = 100.
         /// </summary>
         private List<PcPosMsg> Report(List<PcPosMsg> answers, bool sum)
         {
@@ -315,7 +315,13 @@ namespace PosTerminal
             }
             else
             {
-                lines.AddRange(journal.Select(t => string.Join("*", t)));
+                // Up to three transactions a line, ten items each; the first line takes what is
+                // left over, so the latest three share the last line.
+                for (int end = journal.Count; end > 0; end -= 3)
+                {
+                    int start = Math.Max(0, end - 3);
+                    lines.Insert(0, string.Join("*", journal.GetRange(start, end - start).SelectMany(t => t)));
+                }
             }
             if (lines.Count == 0)
             {

@@ -3,7 +3,9 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using DALLEVO.PcPos.Infrastructure;
 using log4net.Appender;
 using log4netPackage::log4net.Layout;
@@ -184,9 +186,16 @@ namespace DALLEVO.PcPos.Tests
         public void GetReportListsTheTransactionsDone()
         {
             string rrn = StandIn.Lan().PcStarterPurchase("19000", null, null, null).RRN;
+            PcPosFactory factory = StandIn.Lan();
+            IPosResult bill = factory.GetGenerateBill();
+            string billRrn = StandIn.Lan(factory: factory).BillPayment(bill.BillId, bill.PayId, null, null).RRN;
             IPosResult detail = StandIn.Lan().GetReport(ReportAction.Detail, ReportFilterType.BySerial, null, null, "1", null, null, null);
             Assert.Contains(detail.ReportList, line => line.Contains(rrn));
-            Assert.Contains("<RRN>" + rrn + "</RRN>", detail.ReportXml);
+            // The stand-in puts the latest three transactions in one line: the bill follows the purchase there.
+            XElement[] transactions = XDocument.Parse(detail.ReportXml).Root.Elements().ToArray();
+            Assert.Equal("Purchase", transactions.Single(t => (string)t.Element("RRN") == rrn).Element("TransationType").Value);
+            XElement paid = transactions.Single(t => (string)t.Element("RRN") == billRrn);
+            Assert.Equal("Bill " + bill.BillId + " " + bill.PayId, paid.Element("TransationType").Value + " " + (string)paid.Element("BillId") + " " + (string)paid.Element("PayId"));
             IPosResult sum = StandIn.Lan().GetReport(ReportAction.Sum, ReportFilterType.BySerial, null, null, "1", null, null, null);
             Assert.Matches("<BuySum>[1-9][0-9]*</BuySum>", sum.ReportXml);
         }

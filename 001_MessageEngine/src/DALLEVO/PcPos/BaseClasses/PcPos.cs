@@ -3674,7 +3674,7 @@ namespace DALLEVO.PcPos.BaseClasses
                             newElem.AppendChild(newChild);
                             XmlElement newChildElem = xDoc.CreateElement(string.Empty, "TransationType", string.Empty);
                             string value = string.Empty;
-                            switch (reportItems[0])
+                            switch (reportItems[j * itemsCount])
                             {
                                 case "0":
                                     {
