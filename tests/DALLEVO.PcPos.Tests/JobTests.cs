@@ -137,9 +137,11 @@ namespace DALLEVO.PcPos.Tests
             IPosResult properties = factory.GetBillProperties(bill.BillId, bill.PayId);
             Assert.Equal(Common.GetBillType(bill.BillId), properties.BillType);
             Approved(StandIn.Lan(factory: factory).BillPayment(bill.BillId, bill.PayId, null, null), properties.BillAmount);
-            int before = StandIn.Terminal.Requests;
-            Assert.Equal("04", StandIn.Lan(factory: factory).BillPayment(bill.BillId, "123", null, null).ResponseCode);
-            Assert.Equal(before, StandIn.Terminal.Requests);
+            // A terminal of its own, that no earlier transaction sends to: what the call sends reaches it alone.
+            Terminal terminal = new Terminal();
+            int port = terminal.ListenTcp(0);
+            Assert.Equal("04", StandIn.Lan(factory: factory, port: port).BillPayment(bill.BillId, "123", null, null).ResponseCode);
+            Assert.Equal(0, terminal.Requests);
         }
 
         [Fact]

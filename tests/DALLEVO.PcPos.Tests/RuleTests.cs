@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DALLEVO.PcPos.Infrastructure;
 using MessageEngine;
+using PosTerminal;
 using Xunit;
 
 namespace DALLEVO.PcPos.Tests
@@ -14,12 +15,14 @@ namespace DALLEVO.PcPos.Tests
         [Fact]
         public void PurchaseAmountChecksAnswerWithoutAskingTheTerminal()
         {
-            int before = StandIn.Terminal.Requests;
-            Assert.Equal("02", StandIn.Lan().PcStarterPurchase("999", null, null, null).ResponseCode);
-            Assert.Equal("04", StandIn.Lan().PcStarterPurchase("12000", "5000,6000", null, null).ResponseCode);
-            Assert.Equal("04", StandIn.Lan().PosStarterPurchase("12000", "5000,6000", null, null, 1).ResponseCode);
-            Assert.Equal("02", StandIn.Lan().PaymentServiceSendAmount("999", null, null, null).ResponseCode);
-            Assert.Equal(before, StandIn.Terminal.Requests);
+            // A terminal of its own, that no earlier transaction sends to: what the call sends reaches it alone.
+            Terminal terminal = new Terminal();
+            int port = terminal.ListenTcp(0);
+            Assert.Equal("02", StandIn.Lan(port: port).PcStarterPurchase("999", null, null, null).ResponseCode);
+            Assert.Equal("04", StandIn.Lan(port: port).PcStarterPurchase("12000", "5000,6000", null, null).ResponseCode);
+            Assert.Equal("04", StandIn.Lan(port: port).PosStarterPurchase("12000", "5000,6000", null, null, 1).ResponseCode);
+            Assert.Equal("02", StandIn.Lan(port: port).PaymentServiceSendAmount("999", null, null, null).ResponseCode);
+            Assert.Equal(0, terminal.Requests);
         }
 
         [Theory]

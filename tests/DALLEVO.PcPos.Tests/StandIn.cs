@@ -21,11 +21,12 @@ namespace DALLEVO.PcPos.Tests
         internal static readonly int Port = Terminal.ListenTcp(0);
 
         /// <summary>
-        /// What a host does before each call: SetLan, then Initialization.
+        /// What a host does before each call: SetLan, then Initialization. To the shared stand-in,
+        /// or to another terminal's port.
         /// </summary>
-        internal static PcPosFactory Lan(AsyncType asyncType = AsyncType.Sync, int timeout = 5000, PcPosFactory factory = null)
+        internal static PcPosFactory Lan(AsyncType asyncType = AsyncType.Sync, int timeout = 5000, PcPosFactory factory = null, int port = 0)
         {
-            Common.AldeFenPort = Port;
+            Common.AldeFenPort = port == 0 ? Port : port;
             factory = factory ?? new PcPosFactory();
             factory.SetLan("127.0.0.1");
             factory.Initialization(ResponseLanguage.English, timeout, asyncType);
