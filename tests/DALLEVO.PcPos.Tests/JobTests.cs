@@ -275,10 +275,7 @@ namespace DALLEVO.PcPos.Tests
         public void TimeOuts(bool ackThenSilence, string code)
         {
             Terminal silent = new Terminal { SilentAfterAck = ackThenSilence, Mute = !ackThenSilence };
-            PcPosFactory factory = new PcPosFactory();
-            Common.AldeFenPort = silent.ListenTcp(0);
-            factory.SetLan("127.0.0.1");
-            factory.Initialization(ResponseLanguage.English, 1500, AsyncType.Sync);
+            PcPosFactory factory = StandIn.Lan(timeout: 1500, port: silent.ListenTcp(0));
             Assert.Equal(code, factory.PcStarterPurchase("12000", null, null, null).ResponseCode);
             silent.Stop();
         }
