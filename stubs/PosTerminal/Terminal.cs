@@ -301,7 +301,7 @@ namespace PosTerminal
         }
 
         /// <summary>
-        /// The sum line, or the journal's transactions, up to three a line; the last with 60 = 100.
+        /// The sum line, or the journal's transactions, up to three a line, a payment service last; the last line with 60 = 100.
         /// </summary>
         private List<PcPosMsg> Report(List<PcPosMsg> answers, bool sum)
         {
@@ -316,10 +316,16 @@ namespace PosTerminal
             else
             {
                 // Up to three transactions a line, ten items each; the first line takes what is
-                // left over, so the latest three share the last line.
-                for (int end = journal.Count; end > 0; end -= 3)
+                // left over, so the latest three share the last line. A payment service (6) ends its
+                // line: the library reads the items after its ten as its own.
+                int start;
+                for (int end = journal.Count; end > 0; end = start)
                 {
-                    int start = Math.Max(0, end - 3);
+                    start = end - 1;
+                    while (start > 0 && end - start < 3 && journal[start - 1][0] != "6")
+                    {
+                        start--;
+                    }
                     lines.Insert(0, string.Join("*", journal.GetRange(start, end - start).SelectMany(t => t)));
                 }
             }

@@ -187,14 +187,20 @@ namespace DALLEVO.PcPos.Tests
         [Fact]
         public void GetReportListsTheTransactionsDone()
         {
-            string rrn = StandIn.Lan().PcStarterPurchase("19000", null, null, null).RRN;
             PcPosFactory factory = StandIn.Lan();
+            factory.PaymentServiceRequest();
+            string serviceRrn = StandIn.Lan(factory: factory).PaymentServiceSendData("1:2;", null, null, null).RRN;
+            string rrn = StandIn.Lan().PcStarterPurchase("19000", null, null, null).RRN;
+            factory = StandIn.Lan();
             IPosResult bill = factory.GetGenerateBill();
             string billRrn = StandIn.Lan(factory: factory).BillPayment(bill.BillId, bill.PayId, null, null).RRN;
             IPosResult detail = StandIn.Lan().GetReport(ReportAction.Detail, ReportFilterType.BySerial, null, null, "1", null, null, null);
             Assert.Contains(detail.ReportList, line => line.Contains(rrn));
-            // The stand-in puts the latest three transactions in one line: the bill follows the purchase there.
+            // The stand-in puts the latest three transactions in one line: the bill follows the purchase
+            // there, and the payment service, that ends its line, comes before them.
             XElement[] transactions = XDocument.Parse(detail.ReportXml).Root.Elements().ToArray();
+            XElement service = transactions.Single(t => (string)t.Element("RRN") == serviceRrn);
+            Assert.Equal("PaymentService 1:2; 10000001", service.Element("TransationType").Value + " " + (string)service.Element("Items") + " " + (string)service.Element("TerminalId"));
             Assert.Equal("Purchase", transactions.Single(t => (string)t.Element("RRN") == rrn).Element("TransationType").Value);
             XElement paid = transactions.Single(t => (string)t.Element("RRN") == billRrn);
             Assert.Equal("Bill " + bill.BillId + " " + bill.PayId, paid.Element("TransationType").Value + " " + (string)paid.Element("BillId") + " " + (string)paid.Element("PayId"));
