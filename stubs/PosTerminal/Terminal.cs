@@ -24,6 +24,8 @@ namespace PosTerminal
         public string Pan = "6037991234567890";
         /// <summary>For tests: ACK every request, then stay silent.</summary>
         public bool SilentAfterAck;
+        /// <summary>For tests: send a NACK where the ACK goes.</summary>
+        public bool Nack;
         /// <summary>For tests: answer nothing at all.</summary>
         public bool Mute;
         /// <summary>Messages received, the library's own ACKs included.</summary>
@@ -127,7 +129,7 @@ namespace PosTerminal
                 answers.Add(Msg(null, Common.ALDEFENInvalidRes));
                 return answers;
             }
-            answers.Add(Msg(null, Common.ALDEFENAckRes));
+            answers.Add(Msg(null, Nack ? Common.ALDEFENNackRes : Common.ALDEFENAckRes));
             if (SilentAfterAck)
             {
                 return answers;

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
+using DALLEVO.PcPos.BaseClasses;
 using DALLEVO.PcPos.Infrastructure;
 using log4net.Appender;
 using log4netPackage::log4net.Layout;
@@ -49,6 +50,25 @@ namespace DALLEVO.PcPos.Tests
             Approved(factory.PcStarterPurchase("12000", null, null, null), "12000");
             factory.Initialization(ResponseLanguage.English, 5000, AsyncType.Sync);
             Approved(factory.TerminalID());
+            // SetLan in the middle of a serial purchase disposes the serial transport: the terminal is told.
+            factory.Initialization(ResponseLanguage.English, 5000, AsyncType.Sync);
+            factory.PosStarterPurchaseInit();
+            Thread.Sleep(300);
+            int before = terminal.Requests;
+            factory.SetLan("127.0.0.1");
+            Thread.Sleep(300);
+            Assert.Equal(before + 1, terminal.Requests);
+            // A transport moved to another port by SetComPort reaches the terminal there.
+            string[] other = StandIn.SerialPair();
+            Terminal second = new Terminal();
+            second.ServeSerial(other[0]);
+            AldefenCom com = new AldefenCom(ends[1], 19200);
+            com.Initialization(ResponseLanguage.English, 5000, AsyncType.Sync);
+            Approved(com.ConnectionTest());
+            com.SetComPort(other[1], 19200);
+            com.Initialization(ResponseLanguage.English, 5000, AsyncType.Sync);
+            Approved(com.ConnectionTest());
+            Assert.True(second.Requests > 0);
         }
 
         [Fact]
@@ -276,11 +296,13 @@ namespace DALLEVO.PcPos.Tests
         }
 
         [Theory]
-        [InlineData(true, "68")]
-        [InlineData(false, "72")]
-        public void TimeOuts(bool ackThenSilence, string code)
+        [InlineData(true, false, "68")]
+        [InlineData(true, true, "68")]
+        [InlineData(false, false, "72")]
+        public void TimeOuts(bool ackThenSilence, bool nack, string code)
         {
-            Terminal silent = new Terminal { SilentAfterAck = ackThenSilence, Mute = !ackThenSilence };
+            // A NACK answers the request as an ACK does: what follows is a late result, not no answer.
+            Terminal silent = new Terminal { SilentAfterAck = ackThenSilence, Nack = nack, Mute = !ackThenSilence };
             PcPosFactory factory = StandIn.Lan(timeout: 1500, port: silent.ListenTcp(0));
             Assert.Equal(code, factory.PcStarterPurchase("12000", null, null, null).ResponseCode);
             silent.Stop();

@@ -30,13 +30,11 @@ namespace DALLEVO.PcPos.Tests
         [InlineData("1,A;1,B;1,C;1,D;1,E;1,F;1,G;1,H;1,I;1,J;1,K", 11, "101")]
         [InlineData("x,IR01", 12000, "102")]
         [InlineData("5000,IR01;6000,IR02", 12000, "104")]
-        public void MalformedAmountIbanReturnsNullAndLeavesItsCode(string amountIban, long total, string code)
+        public void MalformedAmountIbanAnswersWithItsCode(string amountIban, long total, string code)
         {
             PcPosFactory factory = StandIn.Lan();
-            Assert.Null(factory.PcStarterPurchase("12000", null, null, null, Amount_Iban: amountIban, totalAmount: total));
-            Assert.Equal(code, factory.getResult().ResponseCode);
-            Assert.Null(StandIn.Lan(factory: factory).PosStarterPurchase("12000", null, null, null, 1, Amount_Iban: amountIban, totalAmount: total));
-            Assert.Equal(code, factory.getResult().ResponseCode);
+            Assert.Equal(code, factory.PcStarterPurchase("12000", null, null, null, Amount_Iban: amountIban, totalAmount: total).ResponseCode);
+            Assert.Equal(code, StandIn.Lan(factory: factory).PosStarterPurchase("12000", null, null, null, 1, Amount_Iban: amountIban, totalAmount: total).ResponseCode);
         }
 
         [Fact]
@@ -53,6 +51,9 @@ namespace DALLEVO.PcPos.Tests
             Assert.Equal("قبض  گاز", properties.BillType);
             Assert.Equal((int.Parse(bill.PayId[..^5]) * 1000).ToString(), properties.BillAmount);
             Assert.Equal("04", factory.GetBillProperties(bill.BillId, wrongDigit).ResponseCode);
+            // A bill of three billion rials: the amount part of the payment id times 1000 passes int.
+            string large = Enumerable.Range(0, 100).Select(i => "3000000000" + i.ToString("00")).First(p => Common.ValidatePaymentId(bill.BillId, p) == p);
+            Assert.Equal("3000000000", factory.GetBillProperties(bill.BillId, large).BillAmount);
         }
 
         [Fact]

@@ -8,9 +8,9 @@ using Sep.Logger;
 namespace DALLEVO.PcPos
 {
     /// <summary>
-    /// COM entry point that holds at most one transport. SetLan drops the serial one and SetCom
-    /// drops the network one. _mediaType decides where each call goes; when it is neither Com nor
-    /// Network, calls return null.
+    /// COM entry point that holds at most one transport. SetLan disposes and drops the serial
+    /// one and SetCom drops the network one. _mediaType decides where each call goes; when it is
+    /// neither Com nor Network, calls return null.
     /// </summary>
     [ComVisible(true)]
     [ProgId("DALLEVO.PcPosFactory")]
@@ -43,6 +43,8 @@ namespace DALLEVO.PcPos
 
         private AldefenNetwork _network;
         private AldefenCom _com;
+        private ALDEFENCardSwipedDelegate _forwardedCardSwiped;
+        private ALDEFENPosResultReceivedDelegate _forwardedPosResultReceived;
 
         private ResponseLanguage _language;
         private int _timeout;
@@ -63,12 +65,12 @@ namespace DALLEVO.PcPos
             if (_com != null)
             {
                 _com.Initialization(_language, _timeout, _asyncType);
-                // Removing before adding keeps one subscription per handler when Initialization
-                // runs repeatedly. Handlers added to the factory events later are not forwarded
-                // until Initialization runs again.
-                _com.ALDEFENCardSwiped -= CardSwiped;
+                // Removing what was forwarded before adding keeps one subscription per handler when
+                // Initialization runs repeatedly. Handlers added to the factory events later are
+                // not forwarded until Initialization runs again.
+                _com.ALDEFENCardSwiped -= _forwardedCardSwiped;
                 _com.ALDEFENCardSwiped += CardSwiped;
-                _com.ALDEFENPosResultReceived -= PosResultReceived;
+                _com.ALDEFENPosResultReceived -= _forwardedPosResultReceived;
                 _com.ALDEFENPosResultReceived += PosResultReceived;
                 ev.addMessage("Method : Initialization in com, Timeout : " + _timeout + ", Language : " + language + ", AsyncType : " + asyncType);
                 logListener.log(ev, "10000");
@@ -76,23 +78,29 @@ namespace DALLEVO.PcPos
             if (_network != null)
             {
                 _network.Initialization(_language, _timeout, _asyncType);
-                _network.ALDEFENCardSwiped -= CardSwiped;
+                _network.ALDEFENCardSwiped -= _forwardedCardSwiped;
                 _network.ALDEFENCardSwiped += CardSwiped;
-                _network.ALDEFENPosResultReceived -= PosResultReceived;
+                _network.ALDEFENPosResultReceived -= _forwardedPosResultReceived;
                 _network.ALDEFENPosResultReceived += PosResultReceived;
                 ev.addMessage("Method : Initialization in network, Timeout : " + _timeout + ", Language : " + language + ", AsyncType : " + asyncType);
                 logListener.log(ev, "10000");
             }
+            _forwardedCardSwiped = CardSwiped;
+            _forwardedPosResultReceived = PosResultReceived;
         }
 
 
         /// <summary>
-        /// Switches routing to the network transport and drops the serial reference. An existing
-        /// network transport only gets its IP and ReInitialization flag updated; its channel is
-        /// kept. Every shown path returns true.
+        /// Switches routing to the network transport and disposes and drops the serial one. An
+        /// existing network transport only gets its IP and ReInitialization flag updated; its
+        /// channel is kept. Every shown path returns true.
         /// </summary>
         public bool SetLan(string ip)
         {
+            if (_com != null)
+            {
+                _com.Dispose();
+            }
             _com = null;
             _mediaType = MediaType.Network;
             bool flag = false;

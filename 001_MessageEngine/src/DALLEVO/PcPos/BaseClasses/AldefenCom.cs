@@ -23,8 +23,8 @@ namespace DALLEVO.PcPos.BaseClasses
         }
 
         /// <summary>
-        /// A change in port name or baud rate sets ReInitialization and the same pair clears it.
-        /// The flag is read only when a new channel is built.
+        /// A change in port name or baud rate sets ReInitialization and closes and drops the
+        /// channel, so Initialization builds one on the new port; the same pair clears the flag.
         /// </summary>
         public void SetComPort(string comPort, int baudRate)
         {
@@ -33,6 +33,11 @@ namespace DALLEVO.PcPos.BaseClasses
                 BaudRate = baudRate;
                 PortName = comPort;
                 ReInitialization = true;
+                if (Channel != null)
+                {
+                    Channel.disconnect();
+                }
+                Channel = null;
             }
             else
                 ReInitialization = false;

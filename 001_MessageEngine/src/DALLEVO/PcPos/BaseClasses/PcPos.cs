@@ -2109,8 +2109,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     ev.addMessage("terminal number is wrong in PosStarterPurchase");
                     logListener.log(ev, "10000");
-                    ALDEFENRaiseError("71");
-                    return null;
+                    return ALDEFENRaiseError("71");
                 }
             }
 
@@ -2122,8 +2121,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     ev.addMessage("Amount_Iban is wrong in PosStarterPurchase");
                     logListener.log(ev, "10000");
-                    ALDEFENRaiseError(Verify.ToString());
-                    return null;
+                    return ALDEFENRaiseError(Verify.ToString());
                 }
             }
 
@@ -2212,8 +2210,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 if (!TermialIdValidity || ValidTerminalID.Length > 8)
                 {
-                    ALDEFENRaiseError("71");
-                    return null;
+                    return ALDEFENRaiseError("71");
                 }
             }
             MessageEngine.PcPosMsg posMsg = CreatePosStarterPurchase_QR(mainAmount, amounts, additionalData, referenceData, purchaseType,
@@ -2528,12 +2525,11 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     ev.addMessage("Terminal Number is wrong in PcStarterPurchase");
                     logListener.log(ev, "10000");
-                    ALDEFENRaiseError("71");
-                    return null;
+                    return ALDEFENRaiseError("71");
                 }
             }
 
-            if (amounts != string.Empty && ShebaRepository.Count > 0)
+            if (!string.IsNullOrEmpty(amounts) && ShebaRepository.Count > 0)
             {
                 try
                 {
@@ -2555,8 +2551,7 @@ namespace DALLEVO.PcPos.BaseClasses
                         var _sheba = ShebaRepository.SingleOrDefault(x => x.Value.CompareTo(amountsList[i]) == 0);
                         if (_sheba.Value == null || _sheba.Value == string.Empty)
                         {
-                            ALDEFENRaiseError("73");
-                            return null;
+                            return ALDEFENRaiseError("73");
                         }
 
                         amount += long.Parse(amountsList[i + 1]);
@@ -2570,8 +2565,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 }
                 catch (Exception)
                 {
-                    ALDEFENRaiseError("73");
-                    return null;
+                    return ALDEFENRaiseError("73");
                 }
             }
 
@@ -2579,8 +2573,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 ev.addMessage("reserve flag is wrong in PcStarterPurchase");
                 logListener.log(ev, "10000");
-                ALDEFENRaiseError("-1");
-                return null;
+                return ALDEFENRaiseError("-1");
             }
 
             if (!string.IsNullOrEmpty(Amount_Iban))
@@ -2591,8 +2584,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     ev.addMessage("Amount_Iban is wrong in PcStarterPurchase");
                     logListener.log(ev, "10000");
-                    ALDEFENRaiseError(Verify.ToString());
-                    return null;
+                    return ALDEFENRaiseError(Verify.ToString());
                 }
             }
 
@@ -2808,12 +2800,11 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 if (!TermialIdValidity || ValidTerminalID.Length > 8)
                 {
-                    ALDEFENRaiseError("71");
-                    return null;
+                    return ALDEFENRaiseError("71");
                 }
             }
 
-            if (amounts != null && ShebaRepository.Count > 0)
+            if (!string.IsNullOrEmpty(amounts) && ShebaRepository.Count > 0)
             {
                 try
                 {
@@ -2835,8 +2826,7 @@ namespace DALLEVO.PcPos.BaseClasses
                         var _sheba = ShebaRepository.SingleOrDefault(x => x.Value.CompareTo(amountsList[i]) == 0);
                         if (_sheba.Value == null || _sheba.Value == string.Empty)
                         {
-                            ALDEFENRaiseError("73");
-                            return null;
+                            return ALDEFENRaiseError("73");
                         }
 
                         amount += long.Parse(amountsList[i + 1]);
@@ -2850,8 +2840,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 }
                 catch (Exception)
                 {
-                    ALDEFENRaiseError("73");
-                    return null;
+                    return ALDEFENRaiseError("73");
                 }
 
             }
@@ -3176,7 +3165,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 }
             }
 
-            Regex regEx1 = new Regex("([2][0-3]:[0-5][0-9])|([0-1][0-9]:[0-5][0-9])$");
+            Regex regEx1 = new Regex("^(([2][0-3]:[0-5][0-9])|([0-1][0-9]:[0-5][0-9]))$");
             if (reportFilterType == ReportFilterType.ByTime)
             {
                 if (!regEx.IsMatch(reportFromDate) || !regEx1.IsMatch(fromTime) || !regEx1.IsMatch(toTime))
@@ -3380,8 +3369,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception ex)
             {
-                ALDEFENRaiseError("100");
-                return null;
+                return ALDEFENRaiseError("100");
             }
         }
 
@@ -3449,8 +3437,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception ex)
             {
-                ALDEFENRaiseError("100");
-                return null;
+                return ALDEFENRaiseError("100");
             }
         }
 
@@ -3797,7 +3784,7 @@ namespace DALLEVO.PcPos.BaseClasses
 
 
                                 XmlElement newTerminalIdElem = xDoc.CreateElement(string.Empty, "TerminalId", string.Empty);
-                                if (reportItems[9] == string.Empty)
+                                if (reportItems[j * itemsCount + 9] == string.Empty)
                                 {
                                     newText = xDoc.CreateTextNode(reportItems[j * itemsCount + 10]);
                                 }
@@ -4151,7 +4138,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     AckNakTimer.UnSetTimer();
                     SepTimer.SetTimer(0);
                 }
-                else if (posMsg.hasField(39) && posMsg.getString(3) == Common.ALDEFENNackRes)
+                else if (posMsg.hasField(39) && posMsg.getString(39) == Common.ALDEFENNackRes)
                 {
                     WaitForAckNak = true;
                     AckNakTimer.UnSetTimer();

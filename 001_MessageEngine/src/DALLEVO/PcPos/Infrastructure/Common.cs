@@ -393,7 +393,7 @@ namespace DALLEVO.PcPos.Infrastructure
                     {
                         if (language != ResponseLanguage.Farsi)
                         {
-                            return "No Transaction Found";
+                            return "Response Error";
                         }
                         return "خطا در پاسخ";
                     }
@@ -667,7 +667,7 @@ namespace DALLEVO.PcPos.Infrastructure
                         {
                             if (language != ResponseLanguage.Farsi)
                             {
-                                return "POS Timeout";
+                                return "Invalid Amount Count";
                             }
                             return "تعداد مبلغ وارد شده اشتباه است";
                         }
@@ -720,11 +720,11 @@ namespace DALLEVO.PcPos.Infrastructure
         internal static string GetBillAmount(string payId)
         {
             if (
-                (int.Parse(payId.Substring(0, payId.Length - 5)) * 1000).ToString() !=
+                (long.Parse(payId.Substring(0, payId.Length - 5)) * 1000).ToString() !=
                 string.Empty)
             {
                 return
-                    (int.Parse(payId.Substring(0, payId.Length - 5)) * 1000).ToString();
+                    (long.Parse(payId.Substring(0, payId.Length - 5)) * 1000).ToString();
             }
             return "0";
         }
