@@ -133,7 +133,6 @@ namespace DALLEVO.PcPos
         public bool SetCom(string comPort)
         {
             int baudRate = 19200;
-            var isInitialized = false;
             _network = null;
             _mediaType = MediaType.Com;
             var flag = false;
@@ -143,7 +142,6 @@ namespace DALLEVO.PcPos
                 _com = new AldefenCom(comPort, baudRate);
                 flag = true;
                 Initialization(_language, _timeout, _asyncType);
-                isInitialized = true;
             }
             else if (_com != null)
             {
@@ -195,7 +193,7 @@ namespace DALLEVO.PcPos
         /// </summary>
         public IPosResult PaymentServiceSendData(string InputData, string additionalData, string referenceData, string ReservedData)
         {
-            var _result = new PosResult();
+            PosResult _result;
             if (_mediaType == MediaType.Com)
             {
                 _result = _com.PaymentServiceSendData(InputData, additionalData, referenceData, ReservedData);
@@ -316,7 +314,7 @@ namespace DALLEVO.PcPos
         /// </summary>
         public IPosResult PosStarterPurchase(string mainAmount, string amounts, string additionalData, string referenceData, int purchaseType, string ValidTerminalID = null, string PurchaseID = null, string ReserveData = null, int ReserveFlag = -1, string Amount_Iban = null, long totalAmount = -1)
         {
-            var _result = new PosResult();
+            PosResult _result;
             if (_mediaType == MediaType.Com)
             {
                 _result = _com.PosStarterPurchase(mainAmount, amounts, additionalData, referenceData, purchaseType, ValidTerminalID, PurchaseID, ReserveData, ReserveFlag, Amount_Iban, totalAmount);
@@ -345,7 +343,7 @@ namespace DALLEVO.PcPos
         /// </summary>
         public IPosResult PosStarterQR724Purchase(string QRID)
         {
-            var _result = new PosResult();
+            PosResult _result;
             if (_mediaType == MediaType.Com)
             {
                 _result = _com.PosStarterQR724Purchase(QRID);
@@ -383,7 +381,7 @@ namespace DALLEVO.PcPos
         /// </summary>
         public IPosResult PcStarterPurchase(string mainAmount, string amounts, string additionalData, string referenceData, string ValidTerminalID = null, string PurchaseID = null, string ReserveData = null, int ReserveFlag = -1, string Amount_Iban = null, long totalAmount = -1)
         {
-            var _result = new PosResult();
+            PosResult _result;
             if (_mediaType == MediaType.Com)
             {
                 _result = _com.PcStarterPurchase(mainAmount, amounts, additionalData, referenceData, ValidTerminalID, PurchaseID, ReserveData, ReserveFlag, Amount_Iban, totalAmount);

@@ -275,10 +275,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.ALDEFENPaymentService));
@@ -301,10 +297,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.ALDEFENBalance));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -380,10 +372,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.ALDEFENBill));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -402,10 +390,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.SSPMCIBill));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -477,10 +461,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.SSPMCIBill));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -501,10 +481,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.SSPTCIBill));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -576,10 +552,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.SSPTCIBill));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -858,10 +830,6 @@ namespace DALLEVO.PcPos.BaseClasses
         }
         internal MessageEngine.PcPosMsg CreatePurchaseInit()
         {
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             WaitForAckNak = false;
             DataReceived = false;
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
@@ -882,10 +850,6 @@ namespace DALLEVO.PcPos.BaseClasses
         }
         internal MessageEngine.PcPosMsg CreatePurchaseInitFara()
         {
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             WaitForAckNak = false;
             DataReceived = false;
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
@@ -1008,10 +972,6 @@ namespace DALLEVO.PcPos.BaseClasses
         }
         internal MessageEngine.PcPosMsg CreateQRPurchaseInit(string QRAmount)
         {
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             WaitForAckNak = false;
             DataReceived = false;
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
@@ -1031,10 +991,6 @@ namespace DALLEVO.PcPos.BaseClasses
         
         internal MessageEngine.PcPosMsg CreateQRInqueryInit(string QRID)
         {
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             WaitForAckNak = false;
             DataReceived = false;
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
@@ -1332,10 +1288,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.ALDEFENTransactionIquery));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -1357,10 +1309,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.ALDEFENPrintLastReciept));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -1378,10 +1326,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.ALDEFENAuthOp));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -1399,10 +1343,6 @@ namespace DALLEVO.PcPos.BaseClasses
         {
             WaitForAckNak = false;
             DataReceived = false;
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
             posMsg.set(new ISOField(3, Common.ALDEFENConnection));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
@@ -2657,16 +2597,8 @@ namespace DALLEVO.PcPos.BaseClasses
 
         internal MessageEngine.PcPosMsg CreatePcStarterPurchase_Inquery_QR(string QRCode)
         {
-            if (ALDEFENPosResult != null)
-            {
-                string temp = ALDEFENPosResult.Id.ToString();
-            }
-
             string mainAmount = string.Empty;
             string ValidTerminalID = string.Empty;
-            string amounts = string.Empty;
-            string additionalData = string.Empty;
-            string referenceData = string.Empty;
 
             WaitForAckNak = false;
             DataReceived = false;
@@ -2701,12 +2633,6 @@ namespace DALLEVO.PcPos.BaseClasses
 
         internal PosResult PcStarterinquery_QR_1(string QRCode)
         {
-            string mainAmount = string.Empty;
-            string ValidTerminalID = string.Empty;
-            string amounts = string.Empty;
-            string additionalData = string.Empty;
-            string referenceData = string.Empty;
-
             ALDEFENTransactionType = TransactionType.QRInqueryTransaction;
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.ResultReceived))
             {
@@ -4030,8 +3956,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     return null;
                 }
 
-                Dictionary<string, string> keyValue = new Dictionary<string, string>();
-                keyValue = ALDEFENPosResult.PurchaseTypesDictionary;
+                Dictionary<string, string> keyValue = ALDEFENPosResult.PurchaseTypesDictionary;
 
                 ALDEFENPosResult = Pack.ConvertValidatedPosResult(posMsg, _language);
                 ALDEFENPosResult.PurchaseTypesDictionary = keyValue;

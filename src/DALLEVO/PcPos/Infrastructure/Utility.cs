@@ -99,8 +99,8 @@ namespace DALLEVO.PcPos.Infrastructure
             {
                 char ch = (char)(((b[i] >> 4) & 15) + 0x30);
                 char ch2 = (char)((b[i] & 15) + 0x30);
-                ch = (char)((ch <= '9') ? ch : ((ushort)((((ch - '9') + 0x41) - 1))));
-                ch2 = (char)((ch2 <= '9') ? ch2 : ((ushort)((((ch2 - '9') + 0x41) - 1))));
+                ch = (char)((ch <= '9') ? ch : (((ch - '9') + 0x41) - 1));
+                ch2 = (char)((ch2 <= '9') ? ch2 : (((ch2 - '9') + 0x41) - 1));
                 builder.Append(char.ToLower(ch));
                 builder.Append(char.ToLower(ch2));
             }
