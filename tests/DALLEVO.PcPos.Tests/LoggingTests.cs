@@ -12,7 +12,7 @@ namespace DALLEVO.PcPos.Tests
         [Fact]
         public void TwoCallsOnOneLogEventWriteEachMessageOnce()
         {
-            SimpleLogListener2 listener = new SimpleLogListener2 { Folder = Guid.NewGuid().ToString() };
+            SimpleLogListener listener = new SimpleLogListener { Folder = Guid.NewGuid().ToString() };
             LogEvent ev = new LogEvent("Tag");
             ev.addMessage("first");
             listener.log(ev, "10000");

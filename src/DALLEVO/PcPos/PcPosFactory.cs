@@ -31,12 +31,12 @@ namespace DALLEVO.PcPos
         /// Every log call shares the single LogEvent ev and passes the fixed string "10000" as its
         /// second argument.
         /// </summary>
-        internal SimpleLogListener2 logListener;
+        internal SimpleLogListener logListener;
         LogEvent ev;
 
         public PcPosFactory()
         {
-            logListener = new SimpleLogListener2();
+            logListener = new SimpleLogListener();
             logListener.Folder = "PcPosFactory";
             ev = new LogEvent("PcPosFactory");
         }

@@ -31,7 +31,7 @@ namespace DALLEVO.PcPos.BaseClasses
         internal TransactionType ALDEFENTransactionType;
         internal MultiPurchaseID SSPpurchaseType;
         private Dictionary<int, string> ShebaRepository;
-        internal SimpleLogListener2 logListener;
+        internal SimpleLogListener logListener;
         private LogEvent ev;
 
         internal DALLEVO.PcPos.Infrastructure.AsyncType AsyncType
@@ -86,7 +86,7 @@ namespace DALLEVO.PcPos.BaseClasses
 
         protected void Creation()
         {
-            logListener = new SimpleLogListener2();
+            logListener = new SimpleLogListener();
             logListener.Folder = "PcPos";
             ev = new LogEvent("PcPos");
             ReInitialization = true;

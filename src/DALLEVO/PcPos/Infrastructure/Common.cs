@@ -86,7 +86,7 @@ namespace DALLEVO.PcPos.Infrastructure
             {
                 try
                 {
-                    int num = 0;
+                    int totalLength = 0;
                     XmlDocument document = new XmlDocument();
                     document.LoadXml(printList);
                     if (document.DocumentElement != null)
@@ -94,41 +94,41 @@ namespace DALLEVO.PcPos.Infrastructure
                         foreach (XmlNode node in document.DocumentElement.ChildNodes)
                         {
                             PrintItemResult result = new PrintItemResult();
-                            foreach (XmlNode node2 in node)
+                            foreach (XmlNode field in node)
                             {
-                                if (node2.Name.ToLower() == "item")
+                                if (field.Name.ToLower() == "item")
                                 {
-                                    result.Item = node2.InnerText;
+                                    result.Item = field.InnerText;
                                     if (result.Item.Length > 0x19)
                                     {
                                         return false;
                                     }
-                                    num += result.Item.Length;
+                                    totalLength += result.Item.Length;
                                     continue;
                                 }
-                                if (node2.Name.ToLower() == "value")
+                                if (field.Name.ToLower() == "value")
                                 {
-                                    result.Value = node2.InnerText;
+                                    result.Value = field.InnerText;
                                     if (result.Value.Length > 0x19)
                                     {
                                         return false;
                                     }
-                                    num += result.Value.Length;
+                                    totalLength += result.Value.Length;
                                     continue;
                                 }
-                                if (node2.Name.ToLower() == "alignment")
+                                if (field.Name.ToLower() == "alignment")
                                 {
-                                    if ((node2.InnerText.ToLower() == "right") || (node2.InnerText == "0"))
+                                    if ((field.InnerText.ToLower() == "right") || (field.InnerText == "0"))
                                     {
                                         result.Alignment = Alignment.Right;
                                     }
-                                    else if ((node2.InnerText.ToLower() == "left") || (node2.InnerText == "1"))
+                                    else if ((field.InnerText.ToLower() == "left") || (field.InnerText == "1"))
                                     {
                                         result.Alignment = Alignment.Left;
                                     }
                                     else
                                     {
-                                        if ((node2.InnerText.ToLower() != "center") && (node2.InnerText != "2"))
+                                        if ((field.InnerText.ToLower() != "center") && (field.InnerText != "2"))
                                         {
                                             return false;
                                         }
@@ -136,26 +136,26 @@ namespace DALLEVO.PcPos.Infrastructure
                                     }
                                     continue;
                                 }
-                                if (node2.Name.ToLower() == "receipttype")
+                                if (field.Name.ToLower() == "receipttype")
                                 {
-                                    if ((node2.InnerText.ToLower() == "customer") || (node2.InnerText == "0"))
+                                    if ((field.InnerText.ToLower() == "customer") || (field.InnerText == "0"))
                                     {
                                         result.ReceiptType = ReceiptType.Customer;
                                         continue;
                                     }
-                                    if ((node2.InnerText.ToLower() == "merchant") || (node2.InnerText == "1"))
+                                    if ((field.InnerText.ToLower() == "merchant") || (field.InnerText == "1"))
                                     {
                                         result.ReceiptType = ReceiptType.Merchant;
                                         continue;
                                     }
-                                    if ((node2.InnerText.ToLower() != "both") && (node2.InnerText != "2"))
+                                    if ((field.InnerText.ToLower() != "both") && (field.InnerText != "2"))
                                     {
                                         return false;
                                     }
                                     result.ReceiptType = ReceiptType.Both;
                                 }
                             }
-                            if (num >= 0x3e8)
+                            if (totalLength >= 0x3e8)
                             {
                                 return false;
                             }
@@ -177,41 +177,41 @@ namespace DALLEVO.PcPos.Infrastructure
 
         private static int CalcCheckDigitBillId(string inp)
         {
-            int num = 2;
-            int num2 = 0;
+            int weight = 2;
+            int sum = 0;
             for (int i = inp.Length - 1; i >= 0; i--)
             {
-                num2 += (inp[i] - '0') * num;
-                num++;
-                if (num > 7)
+                sum += (inp[i] - '0') * weight;
+                weight++;
+                if (weight > 7)
                 {
-                    num = 2;
+                    weight = 2;
                 }
             }
-            num2 %= 11;
-            if ((num2 == 1) || (num2 == 0))
+            sum %= 11;
+            if ((sum == 1) || (sum == 0))
             {
-                num2 = 0;
+                sum = 0;
             }
             else
             {
-                num2 = 11 - num2;
+                sum = 11 - sum;
             }
-            return (num2 + 0x30);
+            return (sum + 0x30);
         }
 
         internal static string CreatePrintMessage(List<PrintItemResult> printList)
         {
-            string str = string.Empty;
+            string printMessage = string.Empty;
             if (printList == null)
             {
                 return string.Empty;
             }
-            str = str + printList.Count;
+            printMessage = printMessage + printList.Count;
             foreach (PrintItemResult result in printList)
             {
-                str = str + ((int)result.Alignment);
-                str = str + ((int)result.ReceiptType);
+                printMessage = printMessage + ((int)result.Alignment);
+                printMessage = printMessage + ((int)result.ReceiptType);
                 result.Item = result.Item.Replace('|', ' ');
                 if (result.Value != null)
                 {
@@ -219,35 +219,35 @@ namespace DALLEVO.PcPos.Infrastructure
                 }
                 if (result.Item.Length.ToString().Length == 1)
                 {
-                    str = str + "00";
+                    printMessage = printMessage + "00";
                 }
                 else if (result.Item.Length.ToString().Length == 2)
                 {
-                    str = str + "0";
+                    printMessage = printMessage + "0";
                 }
-                str = str + result.Item.Length;
-                str = str + result.Item;
+                printMessage = printMessage + result.Item.Length;
+                printMessage = printMessage + result.Item;
                 if (result.Value == null)
                 {
-                    str = str + "000";
+                    printMessage = printMessage + "000";
                     continue;
                 }
                 if (result.Value.Length.ToString().Length == 1)
                 {
-                    str = str + "00";
+                    printMessage = printMessage + "00";
                 }
                 else if (result.Value.Length.ToString().Length == 2)
                 {
-                    str = str + "0";
+                    printMessage = printMessage + "0";
                 }
-                str = str + result.Value.Length;
-                str = str + result.Value;
+                printMessage = printMessage + result.Value.Length;
+                printMessage = printMessage + result.Value;
             }
-            if (str.Length > 1000)
+            if (printMessage.Length > 1000)
             {
                 return null;
             }
-            return str;
+            return printMessage;
         }
 
         public static byte[] Decryption(byte[] InputText, byte[] KeyCode)
@@ -279,13 +279,13 @@ namespace DALLEVO.PcPos.Infrastructure
         {
             try
             {
-                string[] strArray = purchaseTypes.Split(new char[] { '*' });
+                string[] items = purchaseTypes.Split(new char[] { '*' });
                 Dictionary<string, string> dictionary = new Dictionary<string, string>();
-                for (int i = 0; i < (strArray.Length / 2); i++)
+                for (int i = 0; i < (items.Length / 2); i++)
                 {
-                    if (!string.IsNullOrEmpty(strArray[i * 2]))
+                    if (!string.IsNullOrEmpty(items[i * 2]))
                     {
-                        dictionary.Add(strArray[i * 2], strArray[(i * 2) + 1]);
+                        dictionary.Add(items[i * 2], items[(i * 2) + 1]);
                     }
                 }
                 return dictionary;
@@ -304,9 +304,9 @@ namespace DALLEVO.PcPos.Infrastructure
         public static string GetHashString(string inputString)
         {
             StringBuilder builder = new StringBuilder();
-            foreach (byte num in GetHash(inputString))
+            foreach (byte b in GetHash(inputString))
             {
-                builder.Append(num.ToString("X2"));
+                builder.Append(b.ToString("X2"));
             }
             return builder.ToString();
         }
@@ -748,12 +748,12 @@ namespace DALLEVO.PcPos.Infrastructure
                 BillTypes.Add(9, "جرایم راهنمایی و رانندگی");
             }
             int billTypeWithoutLanguage = GetBillTypeWithoutLanguage(billId);
-            string str = string.Empty;
-            if (BillTypes.TryGetValue(billTypeWithoutLanguage, out str))
+            string billType = string.Empty;
+            if (BillTypes.TryGetValue(billTypeWithoutLanguage, out billType))
             {
-                return str;
+                return billType;
             }
-            return str;
+            return billType;
         }
 
         internal static string ValidatePaymentId(string billId, string payId)
@@ -766,9 +766,9 @@ namespace DALLEVO.PcPos.Infrastructure
                 {
                     return string.Empty;
                 }
-                bool flag = CalcCheckDigitBillId(payId.Substring(0, payId.Length - 2)) == payId[payId.Length - 2];
-                bool flag2 = CalcCheckDigitBillId(billId + payId.Substring(0, payId.Length - 1)) == payId[payId.Length - 1];
-                if (flag && flag2)
+                bool payCheckDigitValid = CalcCheckDigitBillId(payId.Substring(0, payId.Length - 2)) == payId[payId.Length - 2];
+                bool combinedCheckDigitValid = CalcCheckDigitBillId(billId + payId.Substring(0, payId.Length - 1)) == payId[payId.Length - 1];
+                if (payCheckDigitValid && combinedCheckDigitValid)
                 {
                     return payId;
                 }
@@ -817,10 +817,10 @@ namespace DALLEVO.PcPos.Infrastructure
                 {
                     return _minimumAmount;
                 }
-                string s = ConfigurationManager.AppSettings["MinimumAmount"];
-                if (!string.IsNullOrEmpty(s))
+                string setting = ConfigurationManager.AppSettings["MinimumAmount"];
+                if (!string.IsNullOrEmpty(setting))
                 {
-                    _minimumAmount = int.Parse(s);
+                    _minimumAmount = int.Parse(setting);
                     if (_minimumAmount < 1)
                     {
                         _minimumAmount = 1;
@@ -832,8 +832,8 @@ namespace DALLEVO.PcPos.Infrastructure
                     string xml = File.ReadAllText(MainConfigPath);
                     XmlDocument document = new XmlDocument();
                     document.LoadXml(xml);
-                    s = document.DocumentElement.ChildNodes[1].ChildNodes[0].Attributes[1].Value;
-                    _minimumAmount = int.Parse(s);
+                    setting = document.DocumentElement.ChildNodes[1].ChildNodes[0].Attributes[1].Value;
+                    _minimumAmount = int.Parse(setting);
                     if (_minimumAmount < 1)
                     {
                         _minimumAmount = 1;

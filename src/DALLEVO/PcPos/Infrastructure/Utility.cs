@@ -21,24 +21,24 @@ namespace DALLEVO.PcPos.Infrastructure
 
         internal static byte GetLRC(byte[] input)
         {
-            byte num = 0;
+            byte lrc = 0;
             int index = 0;
-            for (int num2 = input.Length; num2 > 0; num2--)
+            for (int len = input.Length; len > 0; len--)
             {
-                num = (byte)(num ^ input[index++]);
+                lrc = (byte)(lrc ^ input[index++]);
             }
-            return num;
+            return lrc;
         }
 
         internal static string SepHash(string input)
         {
-            using (SHA1Managed managed = new SHA1Managed())
+            using (SHA1Managed sha = new SHA1Managed())
             {
-                byte[] bytes = managed.ComputeHash(Encoding.UTF8.GetBytes(input));
+                byte[] bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(input));
                 StringBuilder builder = new StringBuilder(bytes.Length * 2);
-                foreach (byte num in bytes)
+                foreach (byte item in bytes)
                 {
-                    builder.Append(num.ToString("X2"));
+                    builder.Append(item.ToString("X2"));
                 }
                 return builder.ToString();
             }
@@ -47,17 +47,17 @@ namespace DALLEVO.PcPos.Infrastructure
         internal static string BCDToString(byte[] b, int offset, int len, bool padLeft)
         {
             StringBuilder builder = new StringBuilder(len);
-            int num;
-            int num2 = ((1 == (len & 1)) && padLeft) ? 1 : 0;
-            for (int i = num2; i < (len + num2); i++)
+            int shiftBits;
+            int shift = ((1 == (len & 1)) && padLeft) ? 1 : 0;
+            for (int i = shift; i < (len + shift); i++)
             {
-                num = (1 == (i & 1)) ? 0 : 4;
-                char ch = (char)(((b[offset + (i >> 1)] >> num) & 15) + 0x30);
-                if (ch == 'd')
+                shiftBits = (1 == (i & 1)) ? 0 : 4;
+                char c = (char)(((b[offset + (i >> 1)] >> shiftBits) & 15) + 0x30);
+                if (c == 'd')
                 {
-                    ch = '=';
+                    c = '=';
                 }
-                builder.Append(char.ToUpper(ch));
+                builder.Append(char.ToUpper(c));
             }
             return builder.ToString();
         }
@@ -65,12 +65,12 @@ namespace DALLEVO.PcPos.Infrastructure
         internal static string BCDToString2(byte[] b, int offset, int len, bool padLeft)
         {
             StringBuilder builder = new StringBuilder(len);
-            int num = ((1 == (len & 1)) && padLeft) ? 1 : 0;
-            for (int i = num; i < (len + num); i++)
+            int shift = ((1 == (len & 1)) && padLeft) ? 1 : 0;
+            for (int i = shift; i < (len + shift); i++)
             {
-                int num3 = (1 == (i & 1)) ? 0 : 4;
-                char ch = (char)(((b[offset + (i >> 1)] >> num3) & 15) + 0x30);
-                builder.Append(char.ToUpper(ch));
+                int shiftBits = (1 == (i & 1)) ? 0 : 4;
+                char c = (char)(((b[offset + (i >> 1)] >> shiftBits) & 15) + 0x30);
+                builder.Append(char.ToUpper(c));
             }
             return builder.ToString();
         }
@@ -97,12 +97,12 @@ namespace DALLEVO.PcPos.Infrastructure
             StringBuilder builder = new StringBuilder(b.Length * 2);
             for (int i = 0; i < b.Length; i++)
             {
-                char ch = (char)(((b[i] >> 4) & 15) + 0x30);
-                char ch2 = (char)((b[i] & 15) + 0x30);
-                ch = (char)((ch <= '9') ? ch : (((ch - '9') + 0x41) - 1));
-                ch2 = (char)((ch2 <= '9') ? ch2 : (((ch2 - '9') + 0x41) - 1));
-                builder.Append(char.ToLower(ch));
-                builder.Append(char.ToLower(ch2));
+                char c1 = (char)(((b[i] >> 4) & 15) + 0x30);
+                char c2 = (char)((b[i] & 15) + 0x30);
+                c1 = (char)((c1 <= '9') ? c1 : (((c1 - '9') + 0x41) - 1));
+                c2 = (char)((c2 <= '9') ? c2 : (((c2 - '9') + 0x41) - 1));
+                builder.Append(char.ToLower(c1));
+                builder.Append(char.ToLower(c2));
             }
             return builder.ToString();
         }
@@ -120,20 +120,20 @@ namespace DALLEVO.PcPos.Infrastructure
             {
                 outputLen = (length + 1) >> 1;
             }
-            byte[] d = new byte[(length + 1) >> 1];
-            byte[] destinationArray = new byte[outputLen];
-            d = StringToBCD(s, padLeft, d, 0);
-            Array.Copy(d, 0, destinationArray, outputLen - d.Length, d.Length);
-            return destinationArray;
+            byte[] packed = new byte[(length + 1) >> 1];
+            byte[] result = new byte[outputLen];
+            packed = StringToBCD(s, padLeft, packed, 0);
+            Array.Copy(packed, 0, result, outputLen - packed.Length, packed.Length);
+            return result;
         }
 
         internal static byte[] StringToBCD(string s, bool padLeft, byte[] d, int offset)
         {
             int length = s.Length;
-            int num2 = ((1 == (length & 1)) && padLeft) ? 1 : 0;
-            for (int i = num2; i < (length + num2); i++)
+            int shift = ((1 == (length & 1)) && padLeft) ? 1 : 0;
+            for (int i = shift; i < (length + shift); i++)
             {
-                d[offset + (i >> 1)] = (byte) (d[offset + (i >> 1)] | (GetDigit((byte)s[i - num2]) << ((1 == (i & 1)) ? 0 : 4)));
+                d[offset + (i >> 1)] = (byte) (d[offset + (i >> 1)] | (GetDigit((byte)s[i - shift]) << ((1 == (i & 1)) ? 0 : 4)));
             }
             return d;
         }
@@ -141,23 +141,22 @@ namespace DALLEVO.PcPos.Infrastructure
         internal static byte[] StringToBCD2(string s, bool padLeft, byte[] d, int offset)
         {
             int length = s.Length;
-            int num2 = ((1 == (length & 1)) && padLeft) ? 1 : 0;
-            for (int i = num2; i < (length + num2); i++)
+            int shift = ((1 == (length & 1)) && padLeft) ? 1 : 0;
+            for (int i = shift; i < (length + shift); i++)
             {
-                int num4 = i >> 1;
-                int num5 = offset + num4;
-                byte num6 = d[num5];
-                byte digit = GetDigit((byte)s[i - num2]);
-                byte num3;
+                int position = offset + (i >> 1);
+                byte current = d[position];
+                byte digit = GetDigit((byte)s[i - shift]);
+                byte nibble;
                 if (1 == (i & 1))
                 {
-                    num3 = digit;
+                    nibble = digit;
                 }
                 else
                 {
-                    num3 = (byte)(digit << 4);
+                    nibble = (byte)(digit << 4);
                 }
-                d[num5] = (byte)(num6 | num3);
+                d[position] = (byte)(current | nibble);
             }
             return d;
         }

@@ -10,7 +10,7 @@ namespace Sep.Logger
     /// Appends the messages added to an event since the previous call, each with the time, the
     /// event's tag and the terminal id, to the text file of the day in Folder under Common.LogPath.
     /// </summary>
-    internal class SimpleLogListener2 : LogListener
+    internal class SimpleLogListener : LogListener
     {
         internal string Folder { get; set; }
 
@@ -32,7 +32,7 @@ namespace Sep.Logger
                 lines.AppendLine(DateTime.Now.ToString("HH:mm:ss.fff") + " [" + ev.Tag + "] " + TermId + " : " + message);
             }
             string folder = Path.Combine(Common.LogPath, Folder ?? string.Empty);
-            lock (typeof(SimpleLogListener2))
+            lock (typeof(SimpleLogListener))
             {
                 Directory.CreateDirectory(folder);
                 File.AppendAllText(Path.Combine(folder, DateTime.Now.ToString("yyyy-MM-dd") + ".txt"), lines.ToString());
