@@ -177,7 +177,7 @@ namespace MessageEngine
                 pcPosMsg.getString(39) == DALLEVO.PcPos.Infrastructure.Common.ALDEFENNoTransactionRes)
             {
                 DALLEVO.PcPos.Infrastructure.PosResult res = new DALLEVO.PcPos.Infrastructure.PosResult();
-                res.ResponseCode = "08";
+                res.ResponseCode = DALLEVO.PcPos.Infrastructure.Common.ALDEFENNoTransactionRes;
                 res.ResponseDescription = DALLEVO.PcPos.Infrastructure.Common.GetResponseMessage(language, res.ResponseCode);
                 return res;
             }
@@ -273,7 +273,7 @@ namespace MessageEngine
                 res.POS_Version = pcPosMsg.getString(47);
             }
             string paymentTye = pcPosMsg.getString(3);
-            if (pcPosMsg.hasField(48) && paymentTye == "000003")
+            if (pcPosMsg.hasField(48) && paymentTye == DALLEVO.PcPos.Infrastructure.Common.ALDEFENPurchaseSwiped)
             {
                 res.ENC_NationalCode = pcPosMsg.getString(48);
             }
@@ -285,7 +285,7 @@ namespace MessageEngine
             {
                 res.ReqAmount = pcPosMsg.getString(54);
             }
-            if (pcPosMsg.hasField(55) && pcPosMsg.hasField(3) && pcPosMsg.getString(3) == "000008")
+            if (pcPosMsg.hasField(55) && pcPosMsg.hasField(3) && pcPosMsg.getString(3) == DALLEVO.PcPos.Infrastructure.Common.SSPQR)
             {
                 res.ShowListFromPos = pcPosMsg.getString(55);
             }

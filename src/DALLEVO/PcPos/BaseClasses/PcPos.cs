@@ -334,7 +334,7 @@ namespace DALLEVO.PcPos.BaseClasses
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
-            posMsg.set(new ISOField(46, "200"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep2));
             
             if (!string.IsNullOrEmpty(additionalData))
             {
@@ -395,7 +395,7 @@ namespace DALLEVO.PcPos.BaseClasses
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
-            posMsg.set(new ISOField(46, "100"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep1));
             posMsg.set(new ISOField(49, Common.ALDEFENCurrency));
             posMsg.set(new ISOField(60, mciNumber));
             posMsg.set(new ISOField(61, ((int)mciBillType).ToString()));
@@ -423,7 +423,7 @@ namespace DALLEVO.PcPos.BaseClasses
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
-            posMsg.set(new ISOField(46, "200"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep2));
             
             if (!string.IsNullOrEmpty(additionalData))
             {
@@ -486,7 +486,7 @@ namespace DALLEVO.PcPos.BaseClasses
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
-            posMsg.set(new ISOField(46, "100"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep1));
             posMsg.set(new ISOField(49, Common.ALDEFENCurrency));
             posMsg.set(new ISOField(60, phoneNumber));
             posMsg.set(new ISOField(61, ((int)billType).ToString()));
@@ -512,7 +512,7 @@ namespace DALLEVO.PcPos.BaseClasses
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
-            posMsg.set(new ISOField(46, "200"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep2));
             
             if (!string.IsNullOrEmpty(additionalData))
             {
@@ -838,7 +838,7 @@ namespace DALLEVO.PcPos.BaseClasses
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
-            posMsg.set(new ISOField(46, "100"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep1));
 
             posMsg.set(new ISOField(49, Common.ALDEFENCurrency));
             posMsg.setPackager(Pack);
@@ -905,7 +905,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 posMsg.set(new ISOField(41, ValidTerminalID));
             }
-            posMsg.set(new ISOField(46, "200"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep2));
             if (!string.IsNullOrEmpty(amounts))
             {
                 if (!amounts.EndsWith(","))
@@ -1057,7 +1057,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 posMsg.set(new ISOField(41, ValidTerminalID));
             }
-            posMsg.set(new ISOField(46, "200"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep2));
             if (!string.IsNullOrEmpty(amounts))
             {
                 if (!amounts.EndsWith(","))
@@ -1130,7 +1130,7 @@ namespace DALLEVO.PcPos.BaseClasses
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
-            posMsg.set(new ISOField(46, "200"));
+            posMsg.set(new ISOField(46, Common.ALDEFENStep2));
             if (!string.IsNullOrEmpty(amounts))
             {
                 if (!amounts.EndsWith(","))
@@ -1378,7 +1378,7 @@ namespace DALLEVO.PcPos.BaseClasses
             var _posResult = new PosResult();
             if (string.IsNullOrEmpty(Common.ValidatePaymentId(billIds, paymentIds)))
             {
-                _posResult.ResponseCode = "04";
+                _posResult.ResponseCode = Common.ALDEFENInvalidRes;
                 _posResult.ResponseDescription = Common.GetResponseMessage(_language, _posResult.ResponseCode);
                 return _posResult;
             }
@@ -1511,7 +1511,7 @@ namespace DALLEVO.PcPos.BaseClasses
             ALDEFENTransactionType = TransactionType.PaymentService;
             if (string.IsNullOrEmpty(mainAmount))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -1534,7 +1534,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     }
                     if (sum != main)
                     {
-                        return ALDEFENRaiseError("04");
+                        return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                     }
                     if (sum < Common.MinimumAmount)
                     {
@@ -1544,7 +1544,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
 
             }
 
@@ -1590,7 +1590,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 ev.addMessage("Input Data is null in PaymentServiceSendData");
                 logListener.log(ev, "10000");
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
 
             try
@@ -1599,14 +1599,14 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     ev.addMessage("The end of Input Data isn't ';' in PaymentServiceSendData");
                     logListener.log(ev, "10000");
-                    return ALDEFENRaiseError("04");
+                    return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                 }
             }
             catch (Exception)
             {
                 ev.addMessage("ALDEFEN Error in exception PaymentServiceSendData");
                 logListener.log(ev, "10000");
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
 
             if (ALDEFENMsgState == DALLEVO.PcPos.Infrastructure.MsgState.End)
@@ -1981,7 +1981,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     {
                         if (CheckPurchaseID(PurchaseID) != 0)
                         {
-                            return ALDEFENRaiseError("04");
+                            return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                         }
                     }
                 }
@@ -1995,7 +1995,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 ev.addMessage("main amount is wrong in PosStarterPurchase");
                 logListener.log(ev, "10000");
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -2018,7 +2018,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     {
                         ev.addMessage("total amount is wrong in PosStarterPurchase");
                         logListener.log(ev, "10000");
-                        return ALDEFENRaiseError("04");
+                        return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                     }
                     if (sum < Common.MinimumAmount)
                     {
@@ -2030,7 +2030,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 ev.addMessage("exception occured in PosStarterPurchase = " + ex.Message);
                 logListener.log(ev, "10000");
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             
             if (ALDEFENMsgState == DALLEVO.PcPos.Infrastructure.MsgState.End)
@@ -2103,7 +2103,7 @@ namespace DALLEVO.PcPos.BaseClasses
             ALDEFENTransactionType = TransactionType.Purchase;
             if (string.IsNullOrEmpty(mainAmount))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -2122,7 +2122,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     }
                     if (sum != main)
                     {
-                        return ALDEFENRaiseError("04");
+                        return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                     }
                     if (sum < Common.MinimumAmount)
                     {
@@ -2132,7 +2132,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             
 
@@ -2401,7 +2401,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     {
                         if (CheckPurchaseID(PurchaseID) != 0)
                         {
-                            return ALDEFENRaiseError("04");
+                            return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                         }
                     }
                 }
@@ -2414,7 +2414,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 ev.addMessage("main amount is null in PcStarterPurchase");
                 logListener.log(ev, "10000");
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -2437,7 +2437,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     {
                         ev.addMessage("total amount is wrong in PcStarterPurchase");
                         logListener.log(ev, "10000");
-                        return ALDEFENRaiseError("04");
+                        return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                     }
                     if (sum < Common.MinimumAmount)
                     {
@@ -2449,7 +2449,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 ev.addMessage("ALDEFEN Error in exception PcStarterPurchase");
                 logListener.log(ev, "10000");
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
 
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.ResultReceived))
@@ -2500,7 +2500,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     amounts = string.Join(",", amountsList1);
                     if (amount != totalAmountTransaction)
                     {
-                        return ALDEFENRaiseError("04");
+                        return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                     }
                 }
                 catch (Exception)
@@ -2683,7 +2683,7 @@ namespace DALLEVO.PcPos.BaseClasses
             ALDEFENTransactionType = TransactionType.Purchase;
             if (string.IsNullOrEmpty(mainAmount))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -2702,7 +2702,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     }
                     if (sum != main)
                     {
-                        return ALDEFENRaiseError("04");
+                        return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                     }
                     if (sum < Common.MinimumAmount)
                     {
@@ -2712,7 +2712,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
            
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.ResultReceived))
@@ -2761,7 +2761,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     amounts = string.Join(",", amountsList1);
                     if (amount != totalAmountTransaction)
                     {
-                        return ALDEFENRaiseError("04");
+                        return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                     }
                 }
                 catch (Exception)
@@ -2808,7 +2808,7 @@ namespace DALLEVO.PcPos.BaseClasses
             MessageEngine.PcPosMsg posMsg = CreateBillPayment(billId, paymentId, additionalData, referenceData, out validData);
             if (!validData)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -2871,12 +2871,12 @@ namespace DALLEVO.PcPos.BaseClasses
             ALDEFENTransactionType = TransactionType.MCIBillInquery;
             if (string.IsNullOrEmpty(mciNumber))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             Regex regEx = new Regex("^[0][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9]$");
             if (!regEx.IsMatch(mciNumber))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -2884,7 +2884,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception ex)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.CardSwiped))
             {
@@ -2920,12 +2920,12 @@ namespace DALLEVO.PcPos.BaseClasses
             ALDEFENTransactionType = TransactionType.MCIBillPay;
             if (string.IsNullOrEmpty(mciNumber))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             Regex regEx = new Regex("^[0][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9]$");
             if (!regEx.IsMatch(mciNumber))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -2933,7 +2933,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception ex)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.CardSwiped))
             {
@@ -3033,12 +3033,12 @@ namespace DALLEVO.PcPos.BaseClasses
             ALDEFENTransactionType = TransactionType.TopupCarge;
             if (string.IsNullOrEmpty(mobileNumber))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             Regex regEx = new Regex("^[0][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9][0-9]$");
             if (!regEx.IsMatch(mobileNumber))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -3046,7 +3046,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception ex)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.CardSwiped))
             {
@@ -3087,7 +3087,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 if (!regEx.IsMatch(reportFromDate) || !regEx.IsMatch(reportToDate))
                 {
-                    return ALDEFENRaiseError("04");
+                    return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                 }
             }
 
@@ -3096,7 +3096,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 if (!regEx.IsMatch(reportFromDate) || !regEx1.IsMatch(fromTime) || !regEx1.IsMatch(toTime))
                 {
-                    return ALDEFENRaiseError("04");
+                    return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                 }
             }
             if (reportFilterType == ReportFilterType.ByDate)
@@ -3109,17 +3109,17 @@ namespace DALLEVO.PcPos.BaseClasses
                     DateTime dt1 = _pc1.ToDateTime(int.Parse(reportToDate.Substring(0, 4)), int.Parse(reportToDate.Substring(5, 2)), int.Parse(reportToDate.Substring(8, 2)), 0, 0, 0, 0);
                     if (dt > dt1)
                     {
-                        return ALDEFENRaiseError("04");
+                        return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                     }
                 }
                 catch (Exception ex)
                 {
-                    return ALDEFENRaiseError("04");
+                    return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
                 }
             }
             if (reportFilterType == ReportFilterType.BySerial && string.IsNullOrEmpty(serialId))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.CardSwiped))
             {
@@ -3372,7 +3372,7 @@ namespace DALLEVO.PcPos.BaseClasses
             ALDEFENTransactionType = TransactionType.TCIBillInquery;
             if (string.IsNullOrEmpty(phoneNumber))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -3380,7 +3380,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception ex)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.CardSwiped))
             {
@@ -3416,7 +3416,7 @@ namespace DALLEVO.PcPos.BaseClasses
             ALDEFENTransactionType = TransactionType.TCIBillPay;
             if (string.IsNullOrEmpty(phoneNumber))
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             try
             {
@@ -3424,7 +3424,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             catch (Exception ex)
             {
-                return ALDEFENRaiseError("04");
+                return ALDEFENRaiseError(Common.ALDEFENInvalidRes);
             }
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.CardSwiped))
             {
