@@ -272,8 +272,8 @@ namespace MessageEngine
             {
                 res.POS_Version = pcPosMsg.getString(47);
             }
-            string paymentTye = pcPosMsg.getString(3);
-            if (pcPosMsg.hasField(48) && paymentTye == DALLEVO.PcPos.Infrastructure.Common.ALDEFENPurchaseSwiped)
+            string paymentType = pcPosMsg.getString(3);
+            if (pcPosMsg.hasField(48) && paymentType == DALLEVO.PcPos.Infrastructure.Common.ALDEFENPurchaseSwiped)
             {
                 res.ENC_NationalCode = pcPosMsg.getString(48);
             }

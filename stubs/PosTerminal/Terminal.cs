@@ -170,10 +170,10 @@ namespace PosTerminal
                         string[] txn = journal.FirstOrDefault(t => t[5] == req.getString(48));
                         if (txn == null)
                         {
-                            answers.Add(Msg(Common.ALDEFENTransactionIqueryResponse, Common.ALDEFENNoTransactionRes));
+                            answers.Add(Msg(Common.ALDEFENTransactionInqueryResponse, Common.ALDEFENNoTransactionRes));
                             return answers;
                         }
-                        PcPosMsg found = Msg(Common.ALDEFENTransactionIqueryResponse, "00");
+                        PcPosMsg found = Msg(Common.ALDEFENTransactionInqueryResponse, "00");
                         found.set(new ISOField(11, txn[3]));
                         found.set(new ISOField(37, txn[5]));
                         found.set(new ISOField(38, txn[3]));

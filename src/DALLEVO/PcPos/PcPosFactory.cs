@@ -271,9 +271,9 @@ namespace DALLEVO.PcPos
         public IPosResult PosStarterQRInqueryInit(string QRID)
         {
             if (_mediaType == MediaType.Com)
-                return _com.PosStarterQRInqueyInit(QRID);
+                return _com.PosStarterQRInqueryInit(QRID);
             if (_mediaType == MediaType.Network)
-                return _network.PosStarterQRInqueyInit(QRID);
+                return _network.PosStarterQRInqueryInit(QRID);
             return null;
         }
 
@@ -417,9 +417,9 @@ namespace DALLEVO.PcPos
         public IPosResult PcStarterInquery_QR(string QRCode)
         {
             if (_mediaType == MediaType.Com)
-                return _com.PcStarterinquery_QR(QRCode);
+                return _com.PcStarterInquery_QR(QRCode);
             if (_mediaType == MediaType.Network)
-                return _network.PcStarterinquery_QR(QRCode);
+                return _network.PcStarterInquery_QR(QRCode);
             return null;
         }
         public IPosResult GetBillProperties(string billIds, string paymentIds)

@@ -994,7 +994,7 @@ namespace DALLEVO.PcPos.BaseClasses
             WaitForAckNak = false;
             DataReceived = false;
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
-            posMsg.set(new ISOField(3, Common.SSPQR724Inauery));
+            posMsg.set(new ISOField(3, Common.SSPQR724Inquery));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
@@ -1289,7 +1289,7 @@ namespace DALLEVO.PcPos.BaseClasses
             WaitForAckNak = false;
             DataReceived = false;
             MessageEngine.PcPosMsg posMsg = new MessageEngine.PcPosMsg(Common.ALDEFENMti);
-            posMsg.set(new ISOField(3, Common.ALDEFENTransactionIquery));
+            posMsg.set(new ISOField(3, Common.ALDEFENTransactionInquery));
             posMsg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             posMsg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             posMsg.set(new ISOField(25, "14"));
@@ -1873,7 +1873,7 @@ namespace DALLEVO.PcPos.BaseClasses
             Thread.Sleep(200);
             return ALDEFENPosResult;
         }
-        internal PosResult PosStarterQRInqueyInit(string QRID)
+        internal PosResult PosStarterQRInqueryInit(string QRID)
         {
             if (ALDEFENMsgState == DALLEVO.PcPos.Infrastructure.MsgState.End)
             {
@@ -2561,7 +2561,7 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             return ALDEFENPosResult;
         }
-        internal PosResult PcStarterinquery_QR(string QRCode)
+        internal PosResult PcStarterInquery_QR(string QRCode)
         {
             ALDEFENTransactionType = TransactionType.QRInqueryTransaction;
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.ResultReceived))
@@ -2631,7 +2631,7 @@ namespace DALLEVO.PcPos.BaseClasses
 
 
 
-        internal PosResult PcStarterinquery_QR_1(string QRCode)
+        internal PosResult PcStarterInquery_QR_1(string QRCode)
         {
             ALDEFENTransactionType = TransactionType.QRInqueryTransaction;
             if (!TransactionInitialization(DALLEVO.PcPos.Infrastructure.MsgState.ResultReceived))

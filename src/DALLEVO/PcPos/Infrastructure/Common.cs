@@ -50,8 +50,8 @@ namespace DALLEVO.PcPos.Infrastructure
         internal static string ALDEFENReportResult = "380001";
         internal static string ALDEFENAuthOp = "390000";
         internal static string ALDEFENAuthOpResult = "390001";
-        internal static string ALDEFENTransactionIquery = "395000";
-        internal static string ALDEFENTransactionIqueryResponse = "395001";
+        internal static string ALDEFENTransactionInquery = "395000";
+        internal static string ALDEFENTransactionInqueryResponse = "395001";
         internal static string ALDEFENBill = "400000";
         internal static string ALDEFENBillResult = "400003";
         internal static string ALDEFENConnection = "410000";
@@ -66,7 +66,7 @@ namespace DALLEVO.PcPos.Infrastructure
         internal static string SSPQRPurchaseIDResult = "910003";
         internal static string SSPQR724StartPayment = "920000";
         internal static string SSPQR724StartPaymentResult = "920003";
-        internal static string SSPQR724Inauery = "930000";
+        internal static string SSPQR724Inquery = "930000";
         internal static string ALDEFENPrintError = "35";
         internal static string ALDEFENAccessRes = "07";
         internal static string ALDEFENCancleRes = "98";
